@@ -1,0 +1,12 @@
+namespace ReservationsLib.Models.Settings
+{
+    /// <summary>
+    /// Settings for the library; ReservationsAPIUrl is the proxy's base address.
+    /// </summary>
+    public class AppSettings
+    {
+        public string ConnectionString { get; set; }
+        public string ReservationsAPIUrl { get; set; }
+        public string ApplicationSecret { get; set; }
+    }
+}
