@@ -47,7 +47,7 @@ namespace BribeLix
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="ev"></param>
-        public void OnLogout(object sender, EventArgs ev)
+        public void OnLogout(object sender = null, EventArgs ev = null)
         {
             UserDialogs.Instance.ShowLoading();
 

@@ -2,7 +2,6 @@ using MySqlConnector;
 using ReservationsLib.Interfaces;
 using ReservationsLib.Models.Domain;
 using ReservationsLib.Models.Settings;
-using ReservationsLib.Models.ViewModels;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using ReservationsLib.Models.Domain;
-using ReservationsLib.Models.ViewModels;
 
 namespace ReservationsLib.Utils
 {

@@ -6,13 +6,30 @@ using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using BribeLix.Models;
-using BribeLix.Database;
 using Xamarin.Essentials;
 
 namespace BribeLix.Views.TutorialViews
 {
     public partial class Map : PopupPage
     {
+        Label Text;
+        MapWebView webview;
+        Button SwitchMapButton;
+        Button CloseButton;
+        StackLayout stacklayout;
+
+        /// <summary>
+        /// The floor maps of wing 2A and 2C. The map art is not part of this code, so both are
+        /// blank placeholder maps.
+        /// </summary>
+        readonly WebViewSource ASource = new HtmlWebViewSource { Html = "<html><body>2A Long Wing</body></html>" };
+        readonly WebViewSource CSource = new HtmlWebViewSource { Html = "<html><body>2C Short Wing</body></html>" };
+
+        public Map()
+        {
+            InitializeComponent();
+        }
+
         protected override bool OnBackButtonPressed()
         {
             // Returning true consumes the back press, so the popup stays open.

@@ -1,10 +1,8 @@
 using Newtonsoft.Json;
 using ReservationsLib;
 using ReservationsLib.Exceptions;
-using ReservationsLib.Extensions;
 using ReservationsLib.Models.Domain;
 using ReservationsLib.Models.Settings;
-using ReservationsLib.Models.ViewModels;
 using ReservationsLib.Repositories;
 
 namespace Services.Utils
