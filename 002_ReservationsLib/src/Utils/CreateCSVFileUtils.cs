@@ -1,15 +1,33 @@
 using ReservationsLib.Models.Domain;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
 
 namespace ReservationsLib.Utils
 {
-    /// <summary>
-    /// Holds no state or members; constructing it has no effect.
-    /// </summary>
     public class CreateCSVFileUtils
     {
-        public CreateCSVFileUtils()
+        /// <summary>
+        /// Makes a CSV with a header line and one line per reservation, as the content of a mail
+        /// attachment with the given file name.
+        /// </summary>
+        public static MailAttachment CreateReservationsCSV(List<MailCSVReservationItem> reservations, string fileName)
         {
+            var csv = new StringBuilder();
+            csv.AppendLine("Email,Time,Date,Desk,ZoneID,ZoneName");
+            foreach (var item in reservations)
+            {
+                csv.AppendLine(string.Join(",", item.Email, item.Time, item.Date, item.Desk, item.ZoneID, item.ZoneName));
+            }
 
+            return new MailAttachment
+            {
+                Content = new MemoryStream(Encoding.UTF8.GetBytes(csv.ToString())),
+                FileName = fileName,
+                ContentType = "text/csv",
+                Parametername = "charset",
+                ParameterInfo = "utf-8"
+            };
         }
     }
 }

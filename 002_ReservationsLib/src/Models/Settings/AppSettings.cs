@@ -8,5 +8,11 @@ namespace ReservationsLib.Models.Settings
         public string ConnectionString { get; set; }
         public string ReservationsAPIUrl { get; set; }
         public string ApplicationSecret { get; set; }
+        /// <summary>
+        /// The SMTP server that MailService sends through, and the sender's address.
+        /// </summary>
+        public string MailServer { get; set; }
+        public int MailPort { get; set; }
+        public string MailSender { get; set; }
     }
 }
