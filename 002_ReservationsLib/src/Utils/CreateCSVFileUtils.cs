@@ -8,16 +8,16 @@ namespace ReservationsLib.Utils
     public class CreateCSVFileUtils
     {
         /// <summary>
-        /// Makes a CSV with a header line and one line per reservation, as the content of a mail
-        /// attachment with the given file name.
+        /// Makes a CSV with a header line and one line per reservation, each ended by CRLF, as the
+        /// content of a mail attachment with the given file name.
         /// </summary>
         public static MailAttachment CreateReservationsCSV(List<MailCSVReservationItem> reservations, string fileName)
         {
             var csv = new StringBuilder();
-            csv.AppendLine("Email,Time,Date,Desk,ZoneID,ZoneName");
+            csv.Append("Email,Time,Date,Desk,ZoneID,ZoneName\r\n");
             foreach (var item in reservations)
             {
-                csv.AppendLine(string.Join(",", item.Email, item.Time, item.Date, item.Desk, item.ZoneID, item.ZoneName));
+                csv.Append(string.Join(",", item.Email, item.Time, item.Date, item.Desk, item.ZoneID, item.ZoneName) + "\r\n");
             }
 
             return new MailAttachment
