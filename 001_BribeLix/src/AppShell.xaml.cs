@@ -39,6 +39,10 @@ namespace BribeLix
             if(!App.LoginPageOpened)
             {
                 App.LoginPageOpened = true;
+                // Hiding the admin tabs while one is shown leaves the shell without a current
+                // section until it has moved to the first tab; the page can be pushed only then.
+                while (Current.CurrentItem?.CurrentItem == null)
+                    await Task.Delay(50);
                 await Current.Navigation.PushAsync(new LoginPage(),false);
             }
         }

@@ -291,7 +291,7 @@ namespace PhoneHost
             if (openAlert != null)
             {
                 var alert = openAlert.Value.Alert;
-                screen.AppendLine($"ALERT {alert.Title}: {alert.Message} [{alert.Accept}" + (alert.Cancel == null ? "]" : $"/{alert.Cancel}]"));
+                screen.AppendLine($"ALERT {alert.Title}: {alert.Message} [" + string.Join("/", new[] { alert.Accept, alert.Cancel }.Where(b => b != null)) + "]");
             }
             if (dialogs.OpenPrompt != null)
                 screen.AppendLine($"PROMPT {dialogs.OpenPrompt.Title}: {dialogs.OpenPrompt.Message} [{dialogs.OpenPrompt.Placeholder}, or {dialogs.OpenPrompt.CancelText.ToLower()}]");
