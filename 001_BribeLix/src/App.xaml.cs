@@ -30,6 +30,7 @@ namespace BribeLix
         {
             InitializeComponent();
 
+            LoginPageOpened = false;
             reservationsProxy = new ReservationsAPIProxy(appSettings);
             appShell = AppShell.appShell = new AppShell();
             MainPage = appShell;
