@@ -53,10 +53,8 @@ namespace PhoneHost
         {
             string answer = ui.Invoke(() => Execute(command.Trim()));
             Settle();
-            return (answer == null ? "" : answer + Environment.NewLine) + ui.Invoke(Screen);
+            return (answer == null ? "" : answer + Environment.NewLine) + ui.Invoke(Print);
         }
-
-        public string Screen() => ui.Invoke(Print);
 
         Shell Shell => App.MainPage as Shell;
 
