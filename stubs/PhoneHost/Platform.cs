@@ -155,7 +155,8 @@ namespace PhoneHost
     }
 
     /// <summary>
-    /// The stand-in web view's cookies; the sign-in stand-in keeps its session here.
+    /// The stand-in web view's cookies. No page here sets one, so clearing them starts the next
+    /// sign-in from an empty jar, as on a phone after the login page cleared its cookies.
     /// </summary>
     public sealed class ClearCookies : IClearCookies
     {
