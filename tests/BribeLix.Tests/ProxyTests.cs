@@ -17,7 +17,7 @@ namespace BribeLix.Tests
         public ProxyTests()
         {
             Database.Reset();
-            Database.Execute("INSERT INTO users(email, isAdmin) VALUES ('admin@example.com', TRUE), ('ann@example.com', FALSE)");
+            Database.Execute("INSERT INTO users(email, isAdmin) VALUES ('admin@example.com', TRUE), ('ann+desk@example.com', FALSE)");
             proxy = server.Proxy();
             var signIn = proxy.SignIn(ApiServer.IdToken("admin@example.com"));
             proxy.secretKey = signIn.SecretKey;
@@ -96,13 +96,15 @@ namespace BribeLix.Tests
         [Fact]
         public void UserCallsReadChangeAndDeleteAccounts()
         {
-            var ann = proxy.GetUserByEmail("ann@example.com");
-            Assert.Equal("ann@example.com", proxy.GetUserByID(ann.ID).Email);
-            proxy.SetAdmin("ann@example.com", true);
-            Assert.True(proxy.IsAdmin("ann@example.com"));
+            var ann = proxy.GetUserByEmail("ann+desk@example.com");
+            Assert.Equal("ann+desk@example.com", proxy.GetUserByID(ann.ID).Email);
+            proxy.SetAdmin("ann+desk@example.com", true);
+            Assert.True(proxy.IsAdmin("ann+desk@example.com"));
+            Database.Execute("INSERT INTO reservations(userID, date, deskID, dayPart) SELECT @U, @D, MIN(ID), 'MORNING' FROM desks", ("@U", ann.ID), ("@D", Database.Today));
+            Assert.Single(proxy.GetReservationsByUser("ann+desk@example.com", Database.Today));
             Assert.Equal("Account does not exist", Assert.Throws<ReservationsAPIException>(() => proxy.GetUserByEmail("nobody@example.com")).ErrorMessage);
 
-            proxy.DeleteUserByEmail("ann@example.com");
+            proxy.DeleteUserByEmail("ann+desk@example.com");
             Assert.Equal(new[] { "admin@example.com" }, proxy.GetAllUsers().Select(u => u.Email));
 
             proxy.LogOut(proxy.secretKey, "admin@example.com");

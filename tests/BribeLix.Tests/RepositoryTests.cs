@@ -43,6 +43,8 @@ namespace BribeLix.Tests
             reservations.MakeReservation("2A Long Wing", ann, Database.Today.AddDays(15), "AFTERNOON");
             var late = Assert.Throws<Exception>(() => reservations.MakeReservation("2A Long Wing", ann, Database.Today.AddDays(16), "AFTERNOON"));
             Assert.Equal("You cannot make a reservation at that date.", late.Message);
+            var afterAfternoon = Assert.Throws<Exception>(() => reservations.MakeReservation("2A Long Wing", ann, Database.Today.AddDays(15), "FULLDAY"));
+            Assert.Equal("You already have a reservation at that time.", afterAfternoon.Message);
             Assert.Equal(2, reservations.GetReservationsByUser("ann@example.com").Count);
         }
 
@@ -58,6 +60,8 @@ namespace BribeLix.Tests
             Assert.Equal(2, Assert.Single(free).DeskID);
             Assert.Equal(2, desks.GetFreeDesksByDate(day, "AFTERNOON", "2A Long Wing").Count);
             Assert.Single(desks.GetFreeDesksByDate(day, "FULLDAY", "2A Long Wing"));
+            reservations.MakeReservation("Unassigned desks", users.GetUserByEmail("bob@example.com"), day, "AFTERNOON");
+            Assert.Equal("2A Long Wing", Assert.Single(desks.GetFreeDesksByDate(day, "FULLDAY")).ZoneName);
 
             reservations.MakeReservation("2A Long Wing", users.GetUserByEmail("bob@example.com"), day, "MORNING");
             users.CreateUser("carl@example.com", false);

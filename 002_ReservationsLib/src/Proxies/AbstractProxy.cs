@@ -2,6 +2,7 @@ using Serilog;
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using ReservationsLib.Exceptions;
@@ -106,9 +107,9 @@ namespace ReservationsLib.Proxies
             {
                 _logger.Error(e, "Exception during submit to " + uri + ": " + e.Message);
 
-                // Matches the exception text exactly, so this depends on the platform's wording
-                // and language.
-                if (e.Message == "No such host is known")
+                // Matches the platform's exact text, or the host-not-found socket error that
+                // HttpClient wraps with the host's name added to its text.
+                if (e.Message == "No such host is known" || (e.InnerException as SocketException)?.SocketErrorCode == SocketError.HostNotFound)
                 {
                   throw new ReservationsAPIException(ErrorCode._0180_GET_FAILED, "Cannot connect to the server. Please check your internet connection.");
                 }

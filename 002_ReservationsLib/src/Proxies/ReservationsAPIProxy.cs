@@ -91,7 +91,7 @@ namespace ReservationsLib.Proxies
         public void SetAdmin(string email, bool isAdmin)
         {
             string token = GetToken();
-            string endpoint = $"api/reservationsapi/setadmin?isadmin={isAdmin}&email={email}";
+            string endpoint = $"api/reservationsapi/setadmin?isadmin={isAdmin}&email={Uri.EscapeDataString(email)}";
 
             var task = ExecutePostRequest<SetAdminResponse>(endpoint, token);
             task.Wait();
@@ -180,12 +180,12 @@ namespace ReservationsLib.Proxies
 
             if(date != null)
             {
-                endpoint = "api/reservationsapi/getreservationsbyuser?email=" + email + "&dateTime=" + date.Value.ToString("yyyy-MM-dd");
+                endpoint = "api/reservationsapi/getreservationsbyuser?email=" + Uri.EscapeDataString(email) + "&dateTime=" + date.Value.ToString("yyyy-MM-dd");
             }
             else
             {
                 // Here date is null, so the interpolation leaves dateTime empty in the query.
-                endpoint = $"api/reservationsapi/getreservationsbyuser?email={email}&dateTime={date}";
+                endpoint = $"api/reservationsapi/getreservationsbyuser?email={Uri.EscapeDataString(email)}&dateTime={date}";
             }
 
             var task = ExecuteGetRequest<GetReservationsByUserResponse>(endpoint, token);
@@ -241,7 +241,7 @@ namespace ReservationsLib.Proxies
         public bool IsAdmin(string email)
         {
             string token = GetToken();
-            string endpoint = "api/reservationsapi/isadmin?email=" + email;
+            string endpoint = "api/reservationsapi/isadmin?email=" + Uri.EscapeDataString(email);
 
             var task = ExecuteGetRequest<IsAdminResponse>(endpoint, token);
             task.Wait();
@@ -255,7 +255,7 @@ namespace ReservationsLib.Proxies
         public User GetUserByEmail(string email)
         {
             string token = GetToken();
-            string endpoint = "api/reservationsapi/getuserbyemail?email=" + email;
+            string endpoint = "api/reservationsapi/getuserbyemail?email=" + Uri.EscapeDataString(email);
 
             var task = ExecuteGetRequest<GetUserResponse>(endpoint, token);
             task.Wait();
@@ -285,7 +285,7 @@ namespace ReservationsLib.Proxies
         /// </summary>
         public string GetTokenFromVerificationCode(string code, string email)
         {
-            string endpoint = "api/reservationsapi/gettokenfromverificationcode?secretKey=" + code + "&email=" + email;
+            string endpoint = "api/reservationsapi/gettokenfromverificationcode?secretKey=" + code + "&email=" + Uri.EscapeDataString(email);
 
             var task = ExecuteGetRequest<GetTokenFromVerificationCodeResponse>(endpoint);
             task.Wait();
@@ -307,7 +307,7 @@ namespace ReservationsLib.Proxies
         public void DeleteUserByEmail(string email)
         {
             string token = GetToken();
-            string endpoint = "api/reservationsapi/deleteuserbyemail?email=" + email;
+            string endpoint = "api/reservationsapi/deleteuserbyemail?email=" + Uri.EscapeDataString(email);
 
             var task = ExecutePostRequest<DeleteUserByEmailResponse>(endpoint, token);
             task.Wait();
@@ -324,7 +324,7 @@ namespace ReservationsLib.Proxies
         public void LogOut(string secretKey, string email)
         {
             string token = GetToken();
-            string endpoint = "api/reservationsapi/logout?secretKey=" + secretKey +"&email="+email;
+            string endpoint = "api/reservationsapi/logout?secretKey=" + secretKey +"&email="+Uri.EscapeDataString(email);
 
             // The response is read as DeleteUserByEmailResponse; only ErrorCode is checked, so the
             // shape of the rest does not matter.

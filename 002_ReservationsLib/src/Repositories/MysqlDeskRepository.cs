@@ -40,9 +40,8 @@ namespace ReservationsLib.Repositories
 
                         var reservedDesks = new List<int>();
 
-                        // A full day needs a desk free in both halves, but only one half's booked
-                        // list is kept, the longer one. Desks booked only in the other half can
-                        // therefore show as free.
+                        // A full day needs a desk free in both halves, so a desk booked in either
+                        // half counts as reserved.
                         if (dayPart.ToUpper() == "FULLDAY")
                         {
                             var morningReservedDesks = new List<int>();
@@ -75,15 +74,7 @@ namespace ReservationsLib.Repositories
                                 _logger.Debug("Reserved desks loaded");
                             }
 
-                            // On equal counts the morning list is used.
-                            if (morningReservedDesks.Count < afternoonReservedDesks.Count)
-                            {
-                                reservedDesks = afternoonReservedDesks;
-                            }
-                            else
-                            {
-                                reservedDesks = morningReservedDesks;
-                            }
+                            reservedDesks = morningReservedDesks.Union(afternoonReservedDesks).ToList();
                         }
                         else
                         {

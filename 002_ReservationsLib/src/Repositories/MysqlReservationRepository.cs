@@ -345,7 +345,7 @@ namespace ReservationsLib.Repositories
                 var dayBeforeDate = date.Date.AddDays(-1);
                 // "Today" is taken in the W. Europe Standard Time zone. That id needs Windows time
                 // zone names, and on other systems an unknown id throws.
-                var fortynightsfromnow = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Today, "W. Europe Standard Time").Date.AddDays(14);
+                var fortynightsfromnow = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "W. Europe Standard Time").Date.AddDays(14);
 
                 if (dayBeforeDate > fortynightsfromnow)
                 {
@@ -388,10 +388,14 @@ namespace ReservationsLib.Repositories
                                 }
                             }
 
-                            // The two inserts share no transaction. If the afternoon insert fails,
-                            // the morning row stays.
-                            InsertReservationInDatabase(morningDesk, user, date, "MORNING", connection);
-                            InsertReservationInDatabase(afternoonDesk, user, date, "AFTERNOON", connection);
+                            // Both inserts commit together; if the afternoon insert fails, the
+                            // uncommitted morning row is rolled back when the transaction is disposed.
+                            using (var transaction = connection.BeginTransaction())
+                            {
+                                InsertReservationInDatabase(morningDesk, user, date, "MORNING", connection, transaction);
+                                InsertReservationInDatabase(afternoonDesk, user, date, "AFTERNOON", connection, transaction);
+                                transaction.Commit();
+                            }
                         }
                         else
                         {
