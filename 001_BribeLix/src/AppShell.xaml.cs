@@ -118,7 +118,7 @@ namespace BribeLix
                 // and proxy token must all be cleared before the login page appears.
                 Preferences.Set("email", "");
                 Preferences.Set("isLoggedIn", false);
-                Preferences.Set("secretKey", 0);
+                Preferences.Set("secretKey", "");
                 try
                 {
                     AccountsManagerPage.DeleteAccountObjects();

@@ -1,4 +1,5 @@
 using Xamarin.Essentials;
+using Xamarin.Forms.Xaml;
 using Xunit;
 
 namespace BribeLix.Tests
@@ -30,6 +31,18 @@ namespace BribeLix.Tests
         }
 
         [Fact]
+        public void AWrongKeyShowsTheErrorScreenWhoseRetryGoesOnToTheWebLogin()
+        {
+            Preferences.Set("FirstAppOpen", true);
+            Database.Execute("INSERT INTO reviewmode VALUES ('android', @V, SHA2('123456', 512), TRUE)", ("@V", VersionTracking.CurrentVersion));
+            app.Start();
+
+            Assert.Contains("Something went wrong. Please try again.", app.Run("1"));
+            app.Do("tap", "button Try again");
+            Assert.Contains("You have no reservations.", app.Run("signin ann@example.com"));
+        }
+
+        [Fact]
         public void CancellingTheKeyGoesOnToTheWebLoginThatSignsIn()
         {
             Preferences.Set("FirstAppOpen", true);
@@ -37,11 +50,13 @@ namespace BribeLix.Tests
             app.Start();
 
             Assert.Contains("web view: https://login.microsoftonline.com/", app.Run("cancel"));
-            var screen = app.Run("signin new@example.com");
+            var screen = app.Run("signin new+desk@example.com");
             Assert.Contains("You have no reservations.", screen);
             Assert.Contains("menu: My reservations | Logout", screen);
-            Assert.Equal(("new@example.com", true), (Preferences.Get("email", ""), Preferences.Get("isLoggedIn", false)));
-            Assert.Equal(1, Database.Execute("SELECT COUNT(*) FROM devices WHERE userEmail = SHA2('new@example.com', 512)"));
+            Assert.Equal(("new+desk@example.com", true), (Preferences.Get("email", ""), Preferences.Get("isLoggedIn", false)));
+            Assert.Equal(1, Database.Execute("SELECT COUNT(*) FROM devices WHERE userEmail = SHA2('new+desk@example.com', 512)"));
+            app.Run("menu Logout");
+            Assert.Equal(0, Database.Execute("SELECT COUNT(*) FROM devices"));
         }
 
         [Fact]
@@ -49,6 +64,16 @@ namespace BribeLix.Tests
         {
             Assert.Contains("menu: My reservations | Accounts manager | Reservations overview | Logout", app.SignIn("admin@example.com"));
             app.Do("tap", "toolbar icon_add.png");
+            Database.Execute("RENAME TABLE zones TO zones_off");
+            try
+            {
+                Assert.Contains("ALERT Error:", app.Do("set", "date", Tomorrow.AddDays(1).ToString("yyyy-MM-dd")));
+            }
+            finally
+            {
+                Database.Execute("RENAME TABLE zones_off TO zones");
+            }
+            app.Run("ok");
             Assert.Contains("button Make reservation (disabled)", app.Do("set", "date", Tomorrow.ToString("yyyy-MM-dd")));
             app.Do("set", "picker Zone", "2A Long Wing: 2 places");
             var mine = app.Do("tap", "button Make reservation");
@@ -141,6 +166,15 @@ namespace BribeLix.Tests
             Assert.Contains("8:00-12:00 - 2A Long Wing", list);
             app.Do("tap", "button Cancel");
             Assert.Contains("You have no reservations.", app.Run("yes"));
+        }
+
+        [Fact]
+        public void DatePickerTextsBindFromMarkup()
+        {
+            var picker = new BribeLix.Models.CustomDatePicker().LoadFromXaml("<m:CustomDatePicker xmlns=\"http://xamarin.com/schemas/2014/forms\" " +
+                "xmlns:m=\"clr-namespace:BribeLix.Models;assembly=BribeLix\" DoneButtonText=\"{Binding [0]}\" CancelButtonText=\"{Binding [1]}\" TitleText=\"{Binding [2]}\" />");
+            picker.BindingContext = new[] { "Done", "Cancel", "Date" };
+            Assert.Equal(("Done", "Cancel", "Date"), (picker.DoneButtonText, picker.CancelButtonText, picker.TitleText));
         }
 
         [Fact]

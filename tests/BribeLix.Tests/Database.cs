@@ -21,7 +21,7 @@ namespace BribeLix.Tests
             MailSender = "reservations@bribelix.example"
         };
 
-        public static DateTime Today => TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Today, "Europe/Amsterdam").Date;
+        public static DateTime Today => TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "Europe/Amsterdam").Date;
 
         public static void Reset()
         {

@@ -7,30 +7,26 @@ namespace BribeLix.Models
 	/// </summary>
 	public class CustomDatePicker : DatePicker
 	{
-		public readonly BindableProperty DoneButtonTextproperty = BindableProperty.Create(propertyName: "DoneButtonText", returnType: typeof(string), declaringType: typeof(CustomDatePicker));
-		public readonly BindableProperty CancelButtonTextproperty = BindableProperty.Create(propertyName: "CancelButtonText", returnType: typeof(string), declaringType: typeof(CustomDatePicker));
-		/// <summary>
-		/// Registered under the name "TitleButtonText", which is not the name of the TitleText
-		/// property.
-		/// </summary>
-		public readonly BindableProperty TitleTextproperty = BindableProperty.Create(propertyName: "TitleButtonText", returnType: typeof(string), declaringType: typeof(CustomDatePicker));
+		public static readonly BindableProperty DoneButtonTextProperty = BindableProperty.Create(propertyName: "DoneButtonText", returnType: typeof(string), declaringType: typeof(CustomDatePicker));
+		public static readonly BindableProperty CancelButtonTextProperty = BindableProperty.Create(propertyName: "CancelButtonText", returnType: typeof(string), declaringType: typeof(CustomDatePicker));
+		public static readonly BindableProperty TitleTextProperty = BindableProperty.Create(propertyName: "TitleText", returnType: typeof(string), declaringType: typeof(CustomDatePicker));
 
 		public string DoneButtonText
 		{
-			get { return (string)GetValue(DoneButtonTextproperty); }
-			set { SetValue(DoneButtonTextproperty, value); }
+			get { return (string)GetValue(DoneButtonTextProperty); }
+			set { SetValue(DoneButtonTextProperty, value); }
 		}
 
 		public string CancelButtonText
 		{
-			get { return (string)GetValue(CancelButtonTextproperty); }
-			set { SetValue(CancelButtonTextproperty, value); }
+			get { return (string)GetValue(CancelButtonTextProperty); }
+			set { SetValue(CancelButtonTextProperty, value); }
 		}
 
 		public string TitleText
 		{
-			get { return (string)GetValue(TitleTextproperty); }
-			set { SetValue(TitleTextproperty, value); }
+			get { return (string)GetValue(TitleTextProperty); }
+			set { SetValue(TitleTextProperty, value); }
 		}
 	}
 }

@@ -77,7 +77,7 @@ namespace BribeLix.Models
 
 			// Reservations dated before today in the Europe/Amsterdam zone can no longer be
 			// cancelled. A system without that time zone ID throws here.
-			if (reservation.ReservationDate < TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Today, "Europe/Amsterdam").Date)
+			if (reservation.ReservationDate < TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "Europe/Amsterdam").Date)
 			{
 				cancelButton.IsEnabled = false;
 			}

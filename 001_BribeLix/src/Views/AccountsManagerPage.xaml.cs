@@ -104,6 +104,10 @@ namespace BribeLix.Views
                     refreshButton.IsVisible = false;
                     errorObjects.IsVisible = true;
                 }
+                else
+                {
+                    errorObjects.IsVisible = false;
+                }
 
                 // Reapplies the current search text to the new rows, so a refresh keeps the user's
                 // filter.

@@ -58,8 +58,8 @@ namespace BribeLix.Views
 
             // The picker bounds are the Amsterdam calendar date, from the day before that date up
             // to fourteen days after it.
-            datePicker.MinimumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Today, "Europe/Amsterdam").Date.AddDays(-1);
-            datePicker.MaximumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Today, "Europe/Amsterdam").Date.AddDays(14);
+            datePicker.MinimumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "Europe/Amsterdam").Date.AddDays(-1);
+            datePicker.MaximumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "Europe/Amsterdam").Date.AddDays(14);
             // Setting the index raises SelectedIndexChanged, which calls OnDateChanged, so this
             // line is what loads the free desks when the page appears.
             dayPartPicker.SelectedIndex = 2;
@@ -148,6 +148,7 @@ namespace BribeLix.Views
                     Xamarin.Essentials.Preferences.Set("FirstOpenAddReservationPage", false);
                 }
 
+                makeReservationButton.IsVisible = true;
                 // The picker is rebuilt from scratch on every date or day-part change, so any
                 // previous zone selection is lost and the button stays disabled until
                 // OnDeskChanged fires again.
@@ -199,8 +200,7 @@ namespace BribeLix.Views
                     App.appShell.OnLogout();
                     return;
                 }
-                // After a failed lookup the button is hidden, and nothing on this page makes it
-                // visible again.
+                // After a failed lookup the button is hidden until a lookup succeeds again.
                 makeReservationButton.IsVisible = false;
                 await Shell.Current.DisplayAlert("Error", exception, "OK");
             }

@@ -81,10 +81,19 @@ namespace BribeLix.Views
                         {
                             if (result.Ok)
                             {
-                                // The review-key path reports success to UpdateUIAfterSignIn
-                                // without checking the response here.
-                                var signinresponse = App.reservationsProxy.SignInWithReviewMode(result.Text, VersionTracking.CurrentVersion, platform);
-                                Device.BeginInvokeOnMainThread(() => UpdateUIAfterSignIn(true, exception, signinresponse));
+                                // The callback runs after the surrounding try has finished, so a
+                                // refused key is caught here and shows the error screen.
+                                try
+                                {
+                                    var signinresponse = App.reservationsProxy.SignInWithReviewMode(result.Text, VersionTracking.CurrentVersion, platform);
+                                    Device.BeginInvokeOnMainThread(() => UpdateUIAfterSignIn(true, exception, signinresponse));
+                                }
+                                catch (Exception e)
+                                {
+                                    Exception ec = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
+                                    exception = ec is ReservationsAPIException rapie ? rapie.ErrorMessage : ec.Message;
+                                    Device.BeginInvokeOnMainThread(() => UpdateUIAfterGettingReviewMode(false, exception));
+                                }
                             }
                             else
                             {
@@ -139,6 +148,9 @@ namespace BribeLix.Views
             }
             else
             {
+                // "Try again" loads the web login, which needs these handlers to sign in.
+                webview.Navigated += OnSiteLoaded;
+                webview.Navigating += OnSiteLoading;
                 loggedIn = false;
                 ErrorText.Text = "Something went wrong. Please try again.";
                 TryAgain.IsVisible = true;
@@ -204,12 +216,15 @@ namespace BribeLix.Views
                     TryAgain.IsVisible = true;
                     // Index 1 is the WebView, because it follows ErrorObjects in the XAML.
                     // Reordering the layout would replace the wrong child.
-                    flyout.Children[1] = new WebView
+                    // The field follows the new view, so a retry loads the one on screen.
+                    flyout.Children[1] = webview = new WebView
                     {
                         Source = FailedLoadingSource,
                         HeightRequest = 10000000,
                         WidthRequest = 10000000
                     };
+                    webview.Navigated += OnSiteLoaded;
+                    webview.Navigating += OnSiteLoading;
                     webview.Source = FailedLoadingSource;
                     webview.IsVisible = false;
                     ErrorObjects.IsVisible = true;

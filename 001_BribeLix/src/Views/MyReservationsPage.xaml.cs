@@ -159,7 +159,7 @@ namespace BribeLix.Views
                     // Past dates are dropped by comparing against the current date in the
                     // Europe/Amsterdam zone, not the device's zone. Reservations dated today are
                     // kept.
-                    if(reservation.ReservationDate < TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Today, "Europe/Amsterdam").Date)
+                    if(reservation.ReservationDate < TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "Europe/Amsterdam").Date)
                     {
                         reservationsToRemove.Add(reservation);
                     }

@@ -497,8 +497,8 @@ namespace BribeLix.Views
                 base.OnAppearing();
                 // The start date range is today plus or minus 14 days in the Europe/Amsterdam
                 // zone, for example 1 to 29 March when today is 15 March.
-                datePicker.MinimumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Today, "Europe/Amsterdam").Date.AddDays(-14);
-                datePicker.MaximumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Today, "Europe/Amsterdam").Date.AddDays(14);
+                datePicker.MinimumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "Europe/Amsterdam").Date.AddDays(-14);
+                datePicker.MaximumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "Europe/Amsterdam").Date.AddDays(14);
                 #endregion Begin
         }
     }

@@ -51,7 +51,9 @@ namespace BribeLix.Views.TutorialViews
             }
             else if(TutorialStep == 2)
             {
-                // Returns before the increment, so the step never passes 2.
+                // The step moves past 2 first, so a second click before the pop completes does
+                // nothing.
+                TutorialStep++;
                 await PopupNavigation.Instance.PopAsync();
                 return;
             }

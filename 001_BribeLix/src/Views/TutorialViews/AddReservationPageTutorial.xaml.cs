@@ -70,8 +70,10 @@ namespace BribeLix.Views.TutorialViews
             else if(TutorialStep == 5)
             {
                 App.CloseAppAfterBackButton = false;
+                // The step moves past 5 first, so a second click before the pop completes does
+                // nothing.
+                TutorialStep++;
                 await PopupNavigation.Instance.PopAsync();
-                // Returns before the increment, so the step never passes 5.
                 return;
             }
 

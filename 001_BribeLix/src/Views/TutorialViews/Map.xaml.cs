@@ -53,7 +53,8 @@ namespace BribeLix.Views.TutorialViews
             base.OnSizeAllocated(width, height);
             // Keeps the 1400:969 map aspect ratio; a width of 700 gives a height of 484.5.
             webview.HeightRequest = (webview.Width / 1400) * 969;
-            webview.Source = ASource;
+            // The first pass loads map 2A; a switched map keeps its own.
+            webview.Source = webview.Source ?? ASource;
         }
 
         async void CloseClicked(object sender, EventArgs e)
@@ -81,7 +82,7 @@ namespace BribeLix.Views.TutorialViews
                 };
 
                 // Index 1 is the map slot between the title label and the button row.
-                stacklayout.Children[1] = NewMapWebView;
+                stacklayout.Children[1] = webview = NewMapWebView;
                 SwitchMapButton.Text = "Show 2A";
             }
             else
@@ -94,7 +95,7 @@ namespace BribeLix.Views.TutorialViews
                     Source = ASource
                 };
 
-                stacklayout.Children[1] = NewMapWebView;
+                stacklayout.Children[1] = webview = NewMapWebView;
                 SwitchMapButton.Text = "Show 2C";
             }
         }

@@ -64,12 +64,13 @@ namespace BribeLix.Views.TutorialViews
             }
             else if (TutorialStep == 4)
             {
-                // Returning here leaves the step at 4; a second click before the pop completes
-                // would call PopAsync again.
+                // The step moves past 4 first, so a second click before the pop completes does
+                // nothing.
+                TutorialStep++;
                 await PopupNavigation.Instance.PopAsync();
                 return;
             }
-            // Reached only by steps 1 to 3; step 4 returns first.
+            // Reached by every step but 4, which returns first.
             TutorialStep++;
         }
     }

@@ -65,12 +65,13 @@ namespace BribeLix.Views.TutorialViews
             }
             else if (TutorialStep == 4)
             {
-                // The step is not incremented here, so repeated clicks while the pop is in
-                // progress request it again.
+                // The step moves past 4 first, so repeated clicks while the pop is in progress
+                // do nothing.
+                TutorialStep++;
                 await PopupNavigation.Instance.PopAsync();
                 return;
             }
-            // Only steps 1 to 3 reach this line.
+            // Every step but 4 reaches this line.
             TutorialStep++;
         }
     }
