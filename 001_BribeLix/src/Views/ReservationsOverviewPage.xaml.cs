@@ -22,16 +22,13 @@ namespace BribeLix.Views
 
         public ReservationsOverviewPage()
         {
-                #region Begin
                 InitializeComponent();
                 _popup = PopupNavigation.Instance;
                 reservationsOverviewPage = this;
-                #endregion Begin
         }
 
         public void OnReservationsPageShown()
         {
-                #region Begin
                 // This is a static-instance access, so it works on the page last constructed. The
                 // end date minimum follows the start date.
                 reservationsOverviewPage.endDatePicker.MinimumDate = reservationsOverviewPage.datePicker.Date;
@@ -50,12 +47,10 @@ namespace BribeLix.Views
                 {
                         reservationsOverviewPage.dayPartPicker.SelectedIndex = 2;
                 }
-                #endregion Begin
         }
 
         void OnRefreshing(object sender, EventArgs e)
         {
-                #region Begin
                 // Keeps the end date from being earlier than the start date after the start date
                 // changes. If the current end date falls below it, the picker can adjust it and
                 // fire another DateSelected, which reloads again.
@@ -74,23 +69,19 @@ namespace BribeLix.Views
                 {
                         CallProxyForGetReservations();
                 }).Start();
-                #endregion Begin
         }
 
         void OnExport(object sender, EventArgs e)
         {
-                #region Begin
                 Acr.UserDialogs.UserDialogs.Instance.ShowLoading(null);
                 new System.Threading.Tasks.Task(() =>
                 {
                         CallProxyForExport();
                 }).Start();
-                #endregion Begin
         }
 
         void CallProxyForExport()
         {
-                #region Begin
                 string exception = null;
 
                 try
@@ -150,12 +141,10 @@ namespace BribeLix.Views
                                 Acr.UserDialogs.UserDialogs.Instance.HideLoading();
                         }
                 );
-                #endregion Begin
         }
 
         async void ShowMessageAfterExport(string text, bool succeed)
         {
-                #region Begin
                 // Turned off while an alert is open so the back button can close the alert, then
                 // turned on again. With the flag set, OnBackButtonPressed swallows the back press.
                 App.CloseAppAfterBackButton = false;
@@ -170,12 +159,10 @@ namespace BribeLix.Views
                 }
 
                 App.CloseAppAfterBackButton = true;
-                #endregion Begin
         }
 
         void CallProxyForGetReservations()
         {
-                #region Begin
                 bool isSucceed;
                 // Cleared here and set again at the end of the UI update. UsersReservationsPage
                 // reads this flag to decide whether it may hide the shared loading dialog.
@@ -270,12 +257,10 @@ namespace BribeLix.Views
 
                 Device.BeginInvokeOnMainThread(() =>
                         UpdateUIAfterGettingReservations(result, isSucceed, exception));
-                #endregion Begin
         }
 
         async void UpdateUIAfterGettingReservations(List<ReservationsLib.Models.Domain.Reservation> reservations, bool isSucceed, string exception)
         {
-                #region Begin
                 errorObjects.IsVisible = false;
                 refreshButton.IsVisible = false;
 
@@ -370,12 +355,10 @@ namespace BribeLix.Views
                 {
                         Acr.UserDialogs.UserDialogs.Instance.HideLoading();
                 }
-                #endregion Begin
         }
 
         void DeleteReservationObjects()
         {
-                #region Begin
                 // The stored objects are cast to StackLayout, so ReservationOverviewObject has to
                 // derive from it. New lists replace the old ones so rows from a previous load are
                 // not counted by the deletion logic.
@@ -391,12 +374,10 @@ namespace BribeLix.Views
                 
                 reservationOverviewObjects = new List<Models.ReservationOverviewObject>();
                 reservationDateLabels = new List<Label>();
-                #endregion Begin
         }
 
         public static async void UpdateUIAfterDeletingReservation(Models.ReservationOverviewObject reservationObject, bool isSucceed, string exception)
         {
-                #region Begin
                 if (isSucceed)
                 {
                         // Deleted rows are hidden, not removed, so the counts below only include
@@ -462,7 +443,6 @@ namespace BribeLix.Views
                 }
                 
                 Acr.UserDialogs.UserDialogs.Instance.HideLoading();
-                #endregion Begin
         }
 
         public async void OpenTutorial(object sender = null, EventArgs e = null)
@@ -472,7 +452,6 @@ namespace BribeLix.Views
 
         protected override bool OnBackButtonPressed()
         {
-                #region Begin
                 // A back press first closes an open flyout before anything else is checked.
                 if (Shell.Current.FlyoutIsPresented)
                 {
@@ -488,18 +467,15 @@ namespace BribeLix.Views
                 {
                         return base.OnBackButtonPressed();
                 }
-                #endregion Begin
         }
 
         protected override void OnAppearing()
         {
-                #region Begin
                 base.OnAppearing();
                 // The start date range is today plus or minus 14 days in the Europe/Amsterdam
                 // zone, for example 1 to 29 March when today is 15 March.
                 datePicker.MinimumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "Europe/Amsterdam").Date.AddDays(-14);
                 datePicker.MaximumDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "Europe/Amsterdam").Date.AddDays(14);
-                #endregion Begin
         }
     }
 }
