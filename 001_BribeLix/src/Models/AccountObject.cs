@@ -102,11 +102,6 @@ namespace BribeLix.Models
 
 		private async void DeleteAccount(object sender, EventArgs e)
 		{
-			var options = new List<string>()
-				{
-					"Yes",
-					"Cancel",
-				};
 			// Cleared for as long as the dialog is open, so a back press there does not close the
 			// app. Restored once the dialog returns.
 			App.CloseAppAfterBackButton = false;
@@ -155,7 +150,7 @@ namespace BribeLix.Models
 		void CallProxyForDeleteAccount(string user)
 		{
 			var isSucceed = false;
-			var exception = (string)null;
+			string exception = null;
 
 			try
 			{
@@ -207,7 +202,7 @@ namespace BribeLix.Models
 		void CallProxyForChangingAdminAccount()
 		{
 			var isSucceed = false;
-			var exception = (string)null;
+			string exception = null;
 
 			try
 			{

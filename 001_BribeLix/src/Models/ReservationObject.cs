@@ -57,7 +57,6 @@ namespace BribeLix.Models
 			dateLabel.Text = date;
 
 			timeLabel.VerticalOptions = LayoutOptions.Start;
-			timeLabel.VerticalOptions = LayoutOptions.Start;
 
 			// Any DayPart other than these three leaves the time text empty and FullDay false.
 			if (reservation.DayPart.ToUpper() == "MORNING")
@@ -116,11 +115,6 @@ namespace BribeLix.Models
 		/// </summary>
 		async void CancelReservation(int reservationID1, StackLayout reservationObject, int reservationID2 = -1)
 		{
-			var options = new List<string>()
-				{
-					"Yes",
-					"Cancel",
-				};
 			App.CloseAppAfterBackButton = false;
 			var result = await Shell.Current.DisplayAlert("Confirm", "Are you sure you want to cancel the reservation?", "Yes", "No");
 			App.CloseAppAfterBackButton = true;

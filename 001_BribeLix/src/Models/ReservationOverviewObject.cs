@@ -67,7 +67,6 @@ namespace BribeLix.Models
 
 
 			timeLabel.VerticalOptions = LayoutOptions.Start;
-			timeLabel.VerticalOptions = LayoutOptions.Start;
 
 			if (reservation.DayPart.ToUpper() == "MORNING")
 			{
@@ -125,11 +124,6 @@ namespace BribeLix.Models
 
 		async void CancelReservation(int reservationID1, StackLayout reservationObject, int reservationID2 = -1)
 		{
-			var options = new List<string>()
-				{
-					"Yes",
-					"Cancel",
-				};
 			App.CloseAppAfterBackButton = false;
 			var result = await Shell.Current.DisplayAlert("Confirm", "Are you sure you want to cancel the reservation?", "Yes", "No");
 			App.CloseAppAfterBackButton = true;

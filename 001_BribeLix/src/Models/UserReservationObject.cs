@@ -57,7 +57,6 @@ namespace BribeLix.Models
 			dateLabel.Text = date;
 
 			timeLabel.VerticalOptions = LayoutOptions.Start;
-			timeLabel.VerticalOptions = LayoutOptions.Start;
 
 			if (reservation.DayPart.ToUpper() == "MORNING")
 			{
@@ -113,11 +112,6 @@ namespace BribeLix.Models
 
 		async void CancelReservation(int reservationID1, StackLayout reservationObject, int reservationID2 = -1)
 		{
-			var options = new List<string>()
-				{
-					"Yes",
-					"Cancel",
-				};
 			// Unlike the other rows, this prompt leaves App.CloseAppAfterBackButton unchanged.
 			bool result = await Shell.Current.DisplayAlert("Confirm", "Are you sure you want to cancel the reservation?", "Yes", "No");
 			Debug.WriteLine("Action: " + result);

@@ -74,28 +74,24 @@ namespace BribeLix.Views.TutorialViews
             if (Text.Text == "2A Long Wing")
             {
                 Text.Text = "2C Short Wing";
-                MapWebView NewMapWebView = new MapWebView
+                // Index 1 is the map slot between the title label and the button row.
+                stacklayout.Children[1] = webview = new MapWebView
                 {
                     HeightRequest = height,
                     WidthRequest = width,
                     Source = CSource
                 };
-
-                // Index 1 is the map slot between the title label and the button row.
-                stacklayout.Children[1] = webview = NewMapWebView;
                 SwitchMapButton.Text = "Show 2A";
             }
             else
             {
                 Text.Text = "2A Long Wing";
-                MapWebView NewMapWebView = new MapWebView
+                stacklayout.Children[1] = webview = new MapWebView
                 {
                     HeightRequest = height,
                     WidthRequest = width,
                     Source = ASource
                 };
-
-                stacklayout.Children[1] = webview = NewMapWebView;
                 SwitchMapButton.Text = "Show 2C";
             }
         }
