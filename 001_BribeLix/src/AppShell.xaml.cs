@@ -79,8 +79,8 @@ namespace BribeLix
 
                 if (e is ReservationsLib.Exceptions.ReservationsAPIException) // get the error msg from the Reservation Exception
                 {
-                    ReservationsLib.Exceptions.ReservationsAPIException rapiex = e as ReservationsLib.Exceptions.ReservationsAPIException;
-                    exception = rapiex.ErrorMessage;
+                    ReservationsLib.Exceptions.ReservationsAPIException apiException = e as ReservationsLib.Exceptions.ReservationsAPIException;
+                    exception = apiException.ErrorMessage;
                 }
                 else
                 {

@@ -147,14 +147,14 @@ namespace BribeLix.Models
 		/// Deletes the account on a worker thread, turns any failure into a message, then hands the
 		/// result to the main thread.
 		/// </summary>
-		void CallProxyForDeleteAccount(string user)
+		void CallProxyForDeleteAccount(string email)
 		{
 			var isSucceed = false;
 			string exception = null;
 
 			try
 			{
-				App.reservationsProxy.DeleteUserByEmail(user);
+				App.reservationsProxy.DeleteUserByEmail(email);
 				isSucceed = true;
 			}
 			catch (Exception unexpectedException)
@@ -226,11 +226,11 @@ namespace BribeLix.Models
 
 			Device.BeginInvokeOnMainThread(() =>
 			{
-				UpdateUIAfterChanginAdminPermission(isSucceed, exception);
+				UpdateUIAfterChangingAdminPermission(isSucceed, exception);
 			});
 		}
 
-		private async void UpdateUIAfterChanginAdminPermission(bool isSucceed, string exception)
+		private async void UpdateUIAfterChangingAdminPermission(bool isSucceed, string exception)
 		{
 			// On failure the switch is set back to match the server, with the prompt blocked while
 			// it changes.

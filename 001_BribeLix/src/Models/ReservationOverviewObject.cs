@@ -59,11 +59,11 @@ namespace BribeLix.Models
 			userLabel.FontAttributes = FontAttributes.Bold;
 			userLabel.VerticalOptions = LayoutOptions.Start;
 			// The user is looked up synchronously on the constructing thread, once for each row.
-			var user = App.reservationsProxy.GetUserByID(reservation.EmployeeId).Email + ":";
+			var emailText = App.reservationsProxy.GetUserByID(reservation.EmployeeId).Email + ":";
 			// Capitalises the first character of the email. The trailing ":" keeps the string from
 			// ever being empty.
-			user = user[0].ToString().ToUpper() + user.Substring(1);
-			userLabel.Text = user;
+			emailText = emailText[0].ToString().ToUpper() + emailText.Substring(1);
+			userLabel.Text = emailText;
 
 
 			timeLabel.VerticalOptions = LayoutOptions.Start;
@@ -108,8 +108,8 @@ namespace BribeLix.Models
 				{
 					// A full-day DayPart holds its two reservation IDs after '~', e.g.
 					// "FULLDAY~12~13". If a part is missing or not a number, the click throws.
-					var id2 = reservation.DayPart.Split('~');
-					CancelReservation(Int32.Parse(id2[1]), this, Int32.Parse(id2[2]));
+					var dayPartParts = reservation.DayPart.Split('~');
+					CancelReservation(Int32.Parse(dayPartParts[1]), this, Int32.Parse(dayPartParts[2]));
 				};
 			}
 			else

@@ -97,8 +97,8 @@ namespace BribeLix.Models
 				{
 					// A full-day DayPart holds its two reservation IDs after '~', e.g.
 					// "FULLDAY~12~13". If a part is missing or not a number, the click throws.
-					var id2 = reservation.DayPart.Split('~');
-					CancelReservation(Int32.Parse(id2[1]), this, Int32.Parse(id2[2]));
+					var dayPartParts = reservation.DayPart.Split('~');
+					CancelReservation(Int32.Parse(dayPartParts[1]), this, Int32.Parse(dayPartParts[2]));
 				};
 			}
 			else

@@ -60,15 +60,15 @@ namespace BribeLix.Views
             catch (Exception e)
             {
                 isSucceed = false;
-                Exception except = ReservationsAPIExceptionUtils.UnpackException(e);
-                if (except is ReservationsAPIException)
+                Exception unpackedException = ReservationsAPIExceptionUtils.UnpackException(e);
+                if (unpackedException is ReservationsAPIException)
                 {
-                    ReservationsAPIException e2 = (ReservationsAPIException)except;
-                    exception = e2.ErrorMessage;
+                    ReservationsAPIException apiException = (ReservationsAPIException)unpackedException;
+                    exception = apiException.ErrorMessage;
                 }
                 else
                 {
-                    exception = except.Message;
+                    exception = unpackedException.Message;
                 }
             }
 
@@ -93,9 +93,9 @@ namespace BribeLix.Views
                 DeleteAccountObjects();
                 foreach (User user in users)
                 {
-                    AccountObject tempObject = new AccountObject(user);
-                    accountsStackLayout.Children.Add(tempObject);
-                    accountObjects.Add(tempObject);
+                    AccountObject accountObject = new AccountObject(user);
+                    accountsStackLayout.Children.Add(accountObject);
+                    accountObjects.Add(accountObject);
                 }
                 
                 if(accountObjects.Count == 0)

@@ -90,8 +90,8 @@ namespace BribeLix.Views
                                 }
                                 catch (Exception e)
                                 {
-                                    Exception ec = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
-                                    exception = ec is ReservationsAPIException rapie ? rapie.ErrorMessage : ec.Message;
+                                    Exception unpackedException = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
+                                    exception = unpackedException is ReservationsAPIException apiException ? apiException.ErrorMessage : unpackedException.Message;
                                     Device.BeginInvokeOnMainThread(() => UpdateUIAfterGettingReviewMode(false, exception));
                                 }
                             }
@@ -117,15 +117,15 @@ namespace BribeLix.Views
                 bool isSucceed = false;
                 // This unwraps the thrown exception so an API error shows its own ErrorMessage
                 // instead of a wrapper's message.
-                Exception ec = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
-                if (ec is ReservationsAPIException)
+                Exception unpackedException = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
+                if (unpackedException is ReservationsAPIException)
                 {
-                    ReservationsAPIException rapie = ec as ReservationsAPIException;
-                    exception = rapie.ErrorMessage;
+                    ReservationsAPIException apiException = unpackedException as ReservationsAPIException;
+                    exception = apiException.ErrorMessage;
                 }
                 else
                 {
-                    exception = ec.Message;
+                    exception = unpackedException.Message;
                 }
                 Device.BeginInvokeOnMainThread(() => UpdateUIAfterGettingReviewMode(isSucceed, exception));
             }
@@ -217,7 +217,7 @@ namespace BribeLix.Views
                     // Index 1 is the WebView, because it follows ErrorObjects in the XAML.
                     // Reordering the layout would replace the wrong child.
                     // The field follows the new view, so a retry loads the one on screen.
-                    flyout.Children[1] = webview = new WebView
+                    MainStackLayout.Children[1] = webview = new WebView
                     {
                         Source = FailedLoadingSource,
                         HeightRequest = 10000000,
@@ -258,8 +258,8 @@ namespace BribeLix.Views
                 Exception ex = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
                 if (ex is ReservationsAPIException)
                 {
-                    ReservationsAPIException rapie = ex as ReservationsAPIException;
-                    exception = rapie.ErrorMessage;
+                    ReservationsAPIException apiException = ex as ReservationsAPIException;
+                    exception = apiException.ErrorMessage;
                 }
                 else
                 {

@@ -61,17 +61,17 @@ namespace BribeLix.Views
                 // The proxy may wrap the API error in other exceptions. Unwrapping lets a
                 // ReservationsAPIException supply its own ErrorMessage, which the callers compare
                 // against the invalid-session text.
-                Exception fullException = ReservationsAPIExceptionUtils.UnpackException(e);
+                Exception unpackedException = ReservationsAPIExceptionUtils.UnpackException(e);
 
-                if (fullException is ReservationsAPIException)
+                if (unpackedException is ReservationsAPIException)
                 {
-                    ReservationsAPIException ex = fullException as ReservationsAPIException;
+                    ReservationsAPIException ex = unpackedException as ReservationsAPIException;
 
                     exception = ex.ErrorMessage;
                 }
                 else
                 {
-                    exception = fullException.Message;
+                    exception = unpackedException.Message;
                 }
             }
 
@@ -94,17 +94,17 @@ namespace BribeLix.Views
             {
                 reservationObject.IsVisible = false;
 
-                int c = 0;
+                int count = 0;
 
                 foreach (Models.ReservationObject r in reservationsPage.reservationObjects)
                 {
                     if(r.IsVisible)
                     {
-                        c += 1;
+                        count += 1;
                     }
                 }
 
-                if(c == 0)
+                if(count == 0)
                 {
                     reservationsPage.errorText.Text = "You have no reservations.";
                     reservationsPage.errorObjects.IsVisible = true;
@@ -202,11 +202,11 @@ namespace BribeLix.Views
 
                 var handler = new JwtSecurityTokenHandler();
                 var jsonToken = handler.ReadToken(token);
-                var tokenS = jsonToken as JwtSecurityToken;
+                var jwtToken = jsonToken as JwtSecurityToken;
 
                 // First throws if the token has no "admin" claim. Only the exact string "1" grants
                 // the admin tabs.
-                string admin = tokenS.Claims.First(c => c.Type == "admin").Value;
+                string admin = jwtToken.Claims.First(c => c.Type == "admin").Value;
 
                 bool isAdmin;
 

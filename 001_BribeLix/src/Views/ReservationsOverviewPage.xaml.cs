@@ -114,17 +114,17 @@ namespace BribeLix.Views
                 }
                 catch (Exception e)
                 {
-                        Exception toThrow = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
+                        Exception unpackedException = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
 
-                        if (toThrow is ReservationsLib.Exceptions.ReservationsAPIException)
+                        if (unpackedException is ReservationsLib.Exceptions.ReservationsAPIException)
                         {
-                                ReservationsLib.Exceptions.ReservationsAPIException ex = toThrow as ReservationsLib.Exceptions.ReservationsAPIException;
+                                ReservationsLib.Exceptions.ReservationsAPIException ex = unpackedException as ReservationsLib.Exceptions.ReservationsAPIException;
 
                                 exception = ex.ErrorMessage;
                         }
                         else
                         {
-                                exception = toThrow.Message;
+                                exception = unpackedException.Message;
                         }
 
                         Device.BeginInvokeOnMainThread(() =>
@@ -241,17 +241,17 @@ namespace BribeLix.Views
                 {
                         isSucceed = false;
 
-                        Exception toThrow = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
+                        Exception unpackedException = ReservationsLib.Utils.ReservationsAPIExceptionUtils.UnpackException(e);
 
-                        if (toThrow is ReservationsLib.Exceptions.ReservationsAPIException)
+                        if (unpackedException is ReservationsLib.Exceptions.ReservationsAPIException)
                         {
-                                ReservationsLib.Exceptions.ReservationsAPIException ex = toThrow as ReservationsLib.Exceptions.ReservationsAPIException;
+                                ReservationsLib.Exceptions.ReservationsAPIException ex = unpackedException as ReservationsLib.Exceptions.ReservationsAPIException;
 
                                 exception = ex.ErrorMessage;
                         }
                         else
                         {
-                                exception = toThrow.Message;
+                                exception = unpackedException.Message;
                         }
                 }
 

@@ -92,15 +92,15 @@ namespace BribeLix.Views
             catch (Exception ex)
             {
                 isSucceed = false;
-                Exception outerEx = ReservationsAPIExceptionUtils.UnpackException(ex);
-                if (outerEx is ReservationsAPIException)
+                Exception unpackedException = ReservationsAPIExceptionUtils.UnpackException(ex);
+                if (unpackedException is ReservationsAPIException)
                 {
-                    ReservationsAPIException apiException = (ReservationsAPIException)outerEx;
+                    ReservationsAPIException apiException = (ReservationsAPIException)unpackedException;
                     exception = apiException.ErrorMessage;
                 }
                 else
                 {
-                    exception = outerEx.Message;
+                    exception = unpackedException.Message;
                 }
             }
 

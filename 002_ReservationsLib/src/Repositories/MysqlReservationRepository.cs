@@ -345,9 +345,9 @@ namespace ReservationsLib.Repositories
                 var dayBeforeDate = date.Date.AddDays(-1);
                 // "Today" is taken in the W. Europe Standard Time zone. That id needs Windows time
                 // zone names, and on other systems an unknown id throws.
-                var fortynightsfromnow = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "W. Europe Standard Time").Date.AddDays(14);
+                var fortnightFromNow = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, "W. Europe Standard Time").Date.AddDays(14);
 
-                if (dayBeforeDate > fortynightsfromnow)
+                if (dayBeforeDate > fortnightFromNow)
                 {
                     throw new Exception("You cannot make a reservation at that date.");
                 }

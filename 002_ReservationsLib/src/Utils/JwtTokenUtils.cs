@@ -21,11 +21,11 @@ namespace ReservationsLib.Utils
             {
                 var handler = new JwtSecurityTokenHandler();
                 var jsonToken = handler.ReadToken(token);
-                var tokenS = jsonToken as JwtSecurityToken;
+                var jwtToken = jsonToken as JwtSecurityToken;
 
                 // ValidTo is taken from the exp claim; ToUniversalTime keeps the comparison with
                 // UtcNow on the same clock.
-                tokenExpirationDate = tokenS.ValidTo;
+                tokenExpirationDate = jwtToken.ValidTo;
                 tokenExpirationDate = tokenExpirationDate.ToUniversalTime();
             }
             catch (Exception)
