@@ -7,6 +7,6 @@ namespace ReservationsLib.Interfaces
     /// </summary>
     public interface IMailService
     {
-        void MailTo(string email, string subject, string body, MailAttachment attachement = null);
+        void MailTo(string email, string subject, string body, MailAttachment attachment = null);
     }
 }
